@@ -218,7 +218,7 @@ namespace Microsoft.UltraCam.Dfa.Managed
                 wgcpResiduals.AddRange(gcpResidualsInDfa);
                 gpsImuResiduals.AddRange(gpsImuResidualsInDfa);
 
-                dfaReader.ReadSkippedMeasurements(out var skipDictionary);
+                dfaReader.ReadSkippedMeasurements(out Dictionary<uint, DfaSkipData> skipDictionary);
 
                 dfaReader.ReadAllTiePoints(out var tpList);
                 foreach (var tp in tpList)
@@ -267,7 +267,7 @@ namespace Microsoft.UltraCam.Dfa.Managed
                     }
                 }
 
-                dfaReader.ReadSkippedMeasurements(out var skippedMeasurementsInDfa);
+                dfaReader.ReadSkippedMeasurements(out Dictionary<string, DfaSkipData> skippedMeasurementsInDfa);
 
                 dfaReader.Close();
             }
