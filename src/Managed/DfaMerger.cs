@@ -255,7 +255,8 @@ namespace Microsoft.UltraCam.Dfa.Managed
                         }
                     }
 
-                    if (skipDictionary.ContainsKey(tp.Id))
+                    if (skipDictionary.ContainsKey(tp.Id) && imageIndexMap.ContainsKey(skipDictionary[tp.Id].ImageId)
+                        && !skipAutoMeasurementsWriter.Any(s => s.Id == (int)tp.Id))
                     {
                         var skip = skipDictionary[tp.Id];
                         skipAutoMeasurementsWriter.Add(new DfaSkipAutoMeasurement
