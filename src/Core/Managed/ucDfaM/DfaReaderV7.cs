@@ -216,7 +216,7 @@ namespace Microsoft.UltraCam.Dfa.Managed
                     m_Content.DatumScale = reader.ReadDouble();
                 }
 
-                if (reader.BaseStream.Position - (long)block.StartAddress < numBytes)
+                if (reader.BaseStream.Position - (long)block.StartAddress - block.Header.Size < numBytes)
                 {
                     m_Content.ReprojectionErrorScale = reader.ReadDouble();
                 }
