@@ -76,5 +76,13 @@ namespace Microsoft.UltraCam.Dfa.Managed.Tests
             var manualSkip = Assert.Single(data.SkipData.SkipManualMeasurements);
             Assert.Equal(("M1", 0u, 1.5), (manualSkip.Id, manualSkip.ImageId, manualSkip.Error));
         }
+
+        [Fact]
+        public void WriteRefusesNullDataAndAPathThatCannotBeOpened()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "missing-folder", "block.dfa");
+            Assert.Throws<System.ArgumentException>(() => new DfaWriter(null).Write(path));
+            Assert.Throws<IOException>(() => new DfaWriter(TestBlock.Create()).Write(path));
+        }
     }
 }
