@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Microsoft.UltraCam.AtTypes.Managed;
-using Microsoft.UltraCam.Dfa.Managed;
 
 namespace Microsoft.UltraCam.Dfa.Managed.Tests
 {
