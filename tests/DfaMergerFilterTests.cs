@@ -1,6 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using Microsoft.UltraCam.AtTypes.Managed;
 using Xunit;
 
@@ -58,6 +60,20 @@ namespace Microsoft.UltraCam.Dfa.Managed.Tests
             Assert.Equal(2, data.Residuals.GpsImuResiduals.Count);
             var skip = Assert.Single(data.SkipData.SkipAutoMeasurements);
             Assert.Equal((7, 2u), (skip.Id, skip.ImageId));
+            var manualSkip = Assert.Single(data.SkipData.SkipManualMeasurements);
+            Assert.Equal(("M1", 0u, 1.5), (manualSkip.Id, manualSkip.ImageId, manualSkip.Error));
+
+            // a file without a skip block merges without skips
+            string input = TestBlock.Write(TestBlock.Create());
+            byte[] bytes = File.ReadAllBytes(input);
+            int at = bytes.AsSpan().IndexOf(Encoding.ASCII.GetBytes("@FILE_SKIP_BLOCK_OFS"));
+            bytes[at + 1] = (byte)'X';
+            File.WriteAllBytes(input, bytes);
+            DfaMerger.Merge(new[] { input }, input + ".merged.dfa", "merger", "no skips");
+            TestBlock.Open(input + ".merged.dfa").ReadAll(out data, out _);
+            Assert.Equal(2, data.Tps.Count);
+            Assert.Empty(data.SkipData.SkipAutoMeasurements);
+            Assert.Empty(data.SkipData.SkipManualMeasurements);
         }
 
         [Fact]

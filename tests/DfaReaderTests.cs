@@ -96,6 +96,8 @@ namespace Microsoft.UltraCam.Dfa.Managed.Tests
             Assert.Contains("Image: 103", image);
             Assert.Contains("| 502000", image);
             Assert.Contains("| 20000", image);
+            Assert.Equal(image, data.Shots[2].ToString(data.Offset));
+            Assert.Equal(2000, data.Shots[2].Camera.CaptureEvent.SharedPose.Translation.Coords.X);
             Assert.Contains("RGB", data.CamDefs[1].ToString());
             Assert.Contains("Quality              | **\n", data.Residuals.GcpResiduals[0].ToString());
             Assert.Contains("Kappa [mgon]         | 190.98", data.Residuals.GpsImuResiduals[0].ToString());

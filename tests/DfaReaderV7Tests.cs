@@ -74,6 +74,8 @@ namespace Microsoft.UltraCam.Dfa.Managed.Tests
             reader.ReadFileVersion(out uint major, out uint minor);
             Assert.Equal((8u, 0u), (major, minor));
             Assert.True(reader.HasReadHeader("@FILE_CAPTURE"));
+            reader.ReadAll(out UcAtData data);
+            Assert.Equal(7u, Assert.Single(data.Tps).Id);
             reader = new DfaReaderV7(DfaV7File.Write(7));
             reader.ReadFileVersion(out major, out minor);
             Assert.Equal((7u, 0u), (major, minor));

@@ -36,6 +36,7 @@ namespace Microsoft.UltraCam.Dfa.Managed
             var gpsImuResiduals = new List<DfaGpsImuResidual>();
             var wgcpResiduals = new List<DfaGcpResidual>();
             var skipAutoMeasurementsWriter = new List<DfaSkipAutoMeasurement>();
+            var skipManualMeasurementsWriter = new List<DfaSkipManualMeasurement>();
             var imageIdInfos = new List<Tuple<uint, int>>();
 
             var tps = new Dictionary<uint, TiePtm>();
@@ -218,7 +219,8 @@ namespace Microsoft.UltraCam.Dfa.Managed
                 wgcpResiduals.AddRange(gcpResidualsInDfa);
                 gpsImuResiduals.AddRange(gpsImuResidualsInDfa);
 
-                dfaReader.ReadSkippedMeasurements(out Dictionary<uint, DfaSkipData> skipDictionary);
+                if (!dfaReader.ReadSkippedMeasurements(out Dictionary<uint, DfaSkipData> skipDictionary))
+                    skipDictionary = new Dictionary<uint, DfaSkipData>();
 
                 dfaReader.ReadAllTiePoints(out var tpList);
                 foreach (var tp in tpList)
@@ -268,7 +270,20 @@ namespace Microsoft.UltraCam.Dfa.Managed
                     }
                 }
 
-                dfaReader.ReadSkippedMeasurements(out Dictionary<string, DfaSkipData> skippedMeasurementsInDfa);
+                if (!dfaReader.ReadSkippedMeasurements(out Dictionary<string, DfaSkipData> skippedMeasurementsInDfa))
+                    skippedMeasurementsInDfa = new Dictionary<string, DfaSkipData>();
+                foreach (var skip in skippedMeasurementsInDfa)
+                {
+                    if (imageIndexMap.ContainsKey(skip.Value.ImageId) && !skipManualMeasurementsWriter.Any(s => s.Id == skip.Key))
+                    {
+                        skipManualMeasurementsWriter.Add(new DfaSkipManualMeasurement
+                        {
+                            Error = skip.Value.Error,
+                            ImageId = imageIndexMap[skip.Value.ImageId],
+                            Id = skip.Key
+                        });
+                    }
+                }
 
                 dfaReader.Close();
             }
@@ -318,7 +333,7 @@ namespace Microsoft.UltraCam.Dfa.Managed
                 SkipData = new DfaWriterSkipData
                 {
                     SkipAutoMeasurements = skipAutoMeasurementsWriter,
-                    SkipManualMeasurements = new List<DfaSkipManualMeasurement>()
+                    SkipManualMeasurements = skipManualMeasurementsWriter
                 },
                 Producer = producer,
                 Description = description,

@@ -20,11 +20,11 @@ namespace Microsoft.UltraCam.Dfa.Managed
         {
             StringBuilder stringBuilder = new StringBuilder();
 
+            var coords = Camera.CaptureEvent.SharedPose.Translation.Coords;
             if (globalPositionOffset != null)
             {
-                Camera.CaptureEvent.SharedPose.Translation.Coords.X += globalPositionOffset.X;
-                Camera.CaptureEvent.SharedPose.Translation.Coords.Y += globalPositionOffset.Y;
-                Camera.CaptureEvent.SharedPose.Translation.Coords.Z += globalPositionOffset.Z;
+                Camera.CaptureEvent.SharedPose.Translation.Coords = new UcPoint3D<double>(coords.X + globalPositionOffset.X,
+                    coords.Y + globalPositionOffset.Y, coords.Z + globalPositionOffset.Z);
             }
 
             stringBuilder.Append("---------------------------------------------------------------\n");
@@ -36,6 +36,7 @@ namespace Microsoft.UltraCam.Dfa.Managed
             stringBuilder.AppendLine();
 
             stringBuilder.Append(UcSerialization.ToStringDisplay(Camera));
+            Camera.CaptureEvent.SharedPose.Translation.Coords = coords;
 
             return stringBuilder.ToString();
         }

@@ -167,12 +167,12 @@ namespace Microsoft.UltraCam.Dfa.Managed
             {
                 if (blockHeader.Key.EndsWith("BLOCK_OFS"))
                 {
-                    m_Blocks.Add(blockHeader.Key, new Block
+                    m_Blocks[blockHeader.Key] = new Block
                     {
                         StartAddress = blockHeader.Value,
                         Size = 0,
                         Header = new Block.BlockHeader()
-                    });
+                    };
                 }
             }
 		}
