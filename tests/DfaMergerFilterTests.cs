@@ -45,7 +45,7 @@ namespace Microsoft.UltraCam.Dfa.Managed.Tests
             DfaMerger.Merge(new[] { TestBlock.Write(TestBlock.Create()), TestBlock.Write(second) }, output, "merger", "merged");
 
             TestBlock.Open(output).ReadAll(out var data, out _);
-            Assert.Equal(("merger", "merged", 500000.0), (data.Producer, data.Description, data.Offset.X));
+            Assert.Equal(("merger", "merged", 500000.0, 32632), (data.Producer, data.Description, data.Offset.X, data.ProjectedCsType));
             Assert.Equal(new[] { "PAN", "RGB" }, data.CamDefs.Select(c => c.TypeName));
             Assert.Equal(new uint[] { 101, 102, 103, 104 }, data.Shots.Select(s => s.Id));
             Assert.Equal(new uint[] { 0, 0, 1, 1 }, data.Shots.Select(s => s.CameraId));

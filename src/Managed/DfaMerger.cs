@@ -27,6 +27,7 @@ namespace Microsoft.UltraCam.Dfa.Managed
             var maxGpsImuXResiduals = 0.0;
             var maxGpsImuYResiduals = 0.0;
             var maxGpsImuZResiduals = 0.0;
+            var projectedCsType = 0;
 
             VectorXYZ offset = null;
 
@@ -59,6 +60,7 @@ namespace Microsoft.UltraCam.Dfa.Managed
                 if (!initialized)
                 {
                     initialized = true;
+                    projectedCsType = dfaReader.Header.ProjectedCSTypeGeoKeyEPSG;
                     maxGcpXResiduals = dfaReader.Header.MaxGcpResiduals.X;
                     maxGcpYResiduals = dfaReader.Header.MaxGcpResiduals.Y;
                     maxGcpZResiduals = dfaReader.Header.MaxGcpResiduals.Z;
@@ -337,7 +339,8 @@ namespace Microsoft.UltraCam.Dfa.Managed
                 },
                 Producer = producer,
                 Description = description,
-                Offset = offset
+                Offset = offset,
+                ProjectedCsType = projectedCsType
             });
 
             dfaWriter.Write(outputDfaPath);
