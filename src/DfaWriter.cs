@@ -376,7 +376,7 @@ namespace Microsoft.UltraCam.Dfa.Managed {
             _writer.Seek(currGcpAddr, SeekOrigin.Begin);
             foreach (var gcp in gcps) {
                 WriteGcp(ref currAddrMeasurements, gcp, currGcpAddr);
-                currGcpAddr += (int)V1_TP_INSTANCE_SIZE;
+                currGcpAddr += (int)V1_GCP_INSTANCE_SIZE;
             }
 
             currGcpAddr = (int)PrepareBlockStart(GCP_BLOCK_OFS_KEY) + (int)GCP_HEADER_LENGTH;
@@ -384,7 +384,7 @@ namespace Microsoft.UltraCam.Dfa.Managed {
             int currAddrMeasurementsInc = rCurrAddrMeasurements;
             foreach (var gcp in gcps) {
                 WriteMeasurements(ref rNumTotalMeasurements, ref currAddrMeasurementsInc, measurementMap, gcp, currGcpAddr);
-                currGcpAddr += (int)V1_TP_INSTANCE_SIZE;
+                currGcpAddr += (int)V1_GCP_INSTANCE_SIZE;
             }
             _header[NUM_MEAS_KEY] = (uint)rNumTotalMeasurements;
         }
@@ -393,12 +393,12 @@ namespace Microsoft.UltraCam.Dfa.Managed {
             uint addr = PrepareBlockStart(SHOT_BLOCK_OFS_KEY) + SHOT_HEADER_LENGTH;
             _writer.Seek((int)addr, SeekOrigin.Begin);
 
-            for (int i = 0; i < (int)shots.Count; i++) {
+            for (int i = 0; i < shots.Count; i++) {
                 WriteShot(measurementMap, shots[i], (uint)i);
             }
 
             _header[NUM_SHOTS_KEY] = (uint)shots.Count;
-            _header[SHOT_NUM_MEAS_OFS_KEY] = V0_SHOT_NUM_MEAS_OFS; ;
+            _header[SHOT_NUM_MEAS_OFS_KEY] = V0_SHOT_NUM_MEAS_OFS;
             _header[SHOT_MEAS_ADDR_OFS_KEY] = SHOT_MEAS_ADDR_OFS + SHOT_3D_ECCENTRICITY_SIZE;
             _header[SHOT_3D_INSTANCE_SIZE_KEY] = SHOT_3D_INSTANCE_SIZE + SHOT_3D_ECCENTRICITY_SIZE;
             _header[SHOT_2D_INSTANCE_SIZE_KEY] = SHOT_2D_INSTANCE_SIZE;
@@ -457,10 +457,8 @@ namespace Microsoft.UltraCam.Dfa.Managed {
 
             //write the associated measurement indices
             for (int i = 0; i < (int)numValidMeasurements; i++) {
-                var ptr = (uint)measurementList[i].Item1;
-                _writer.Write(ptr);
-                ptr = (uint)measurementList[i].Item2;
-                _writer.Write(ptr);
+                _writer.Write(measurementList[i].Item1);
+                _writer.Write(measurementList[i].Item2);
             }
         }
 
@@ -468,13 +466,13 @@ namespace Microsoft.UltraCam.Dfa.Managed {
             int addr = (int)PrepareBlockStart(RESI_BLOCK_OFS_KEY) + (int)RESI_HEADER_LENGTH;
             _writer.Seek(addr, SeekOrigin.Begin);
 
-            _writer.Write((double)data.MaxGcpResidual.X);
-            _writer.Write((double)data.MaxGcpResidual.Y);
-            _writer.Write((double)data.MaxGcpResidual.Z);
+            _writer.Write(data.MaxGcpResidual.X);
+            _writer.Write(data.MaxGcpResidual.Y);
+            _writer.Write(data.MaxGcpResidual.Z);
 
-            _writer.Write((double)data.MaxGpsImuResidual.X);
-            _writer.Write((double)data.MaxGpsImuResidual.Y);
-            _writer.Write((double)data.MaxGpsImuResidual.Z);
+            _writer.Write(data.MaxGpsImuResidual.X);
+            _writer.Write(data.MaxGpsImuResidual.Y);
+            _writer.Write(data.MaxGpsImuResidual.Z);
 
             addr += (int)(2u * 3u * sizeof(double));
             foreach (var gcpResidual in data.GcpResiduals) {
@@ -501,10 +499,10 @@ namespace Microsoft.UltraCam.Dfa.Managed {
             _writer.Write((uint)txt.Length);
             _writer.Write(txt.ToCharArray());
 
-            _writer.Seek(startAddr + 23, SeekOrigin.Begin);
-            _writer.Write((double)gcpResidual.XYZ.X);
-            _writer.Write((double)gcpResidual.XYZ.Y);
-            _writer.Write((double)gcpResidual.XYZ.Z);
+            _writer.Seek(startAddr + (int)V1_TP_ID_BYTES, SeekOrigin.Begin);
+            _writer.Write(gcpResidual.XYZ.X);
+            _writer.Write(gcpResidual.XYZ.Y);
+            _writer.Write(gcpResidual.XYZ.Z);
             _writer.Write(gcpResidual.Quality);
         }
 
@@ -549,7 +547,7 @@ namespace Microsoft.UltraCam.Dfa.Managed {
                 _writer.Seek(addr, SeekOrigin.Begin);
                 _writer.Write((uint)meas.Id);
                 _writer.Write(meas.ImageId);
-                _writer.Write((double)meas.Error);
+                _writer.Write(meas.Error);
                 addr += (int)V0_SKIP_AUTO_INSTANCE_SIZE;
             }
 
@@ -559,9 +557,9 @@ namespace Microsoft.UltraCam.Dfa.Managed {
                 _writer.Write((uint)txt.Length);
                 _writer.Write(txt.ToCharArray());
 
-                _writer.Seek(addr + 23, SeekOrigin.Begin);
+                _writer.Seek(addr + (int)V1_TP_ID_BYTES, SeekOrigin.Begin);
                 _writer.Write(meas.ImageId);
-                _writer.Write((double)meas.Error);
+                _writer.Write(meas.Error);
                 addr += (int)V0_SKIP_MAN_INSTANCE_SIZE;
             }
         }
@@ -663,25 +661,25 @@ namespace Microsoft.UltraCam.Dfa.Managed {
                     startAddr = PrepareBlockStart(CAM_BLOCK_OFS_KEY) + CAM_HEADER_LENGTH + numCamBytes;
                 }
                 else if (blockKey == MTP_BLOCK_OFS_KEY) {
-                    var numTpBytes = _header[NUM_TPS_KEY];
-                    startAddr = PrepareBlockStart(TP_BLOCK_OFS_KEY) + TP_HEADER_LENGTH + (numTpBytes * V1_TP_INSTANCE_SIZE);
+                    var numTps = _header[NUM_TPS_KEY];
+                    startAddr = PrepareBlockStart(TP_BLOCK_OFS_KEY) + TP_HEADER_LENGTH + (numTps * V1_TP_INSTANCE_SIZE);
                 }
                 else if (blockKey == GCP_BLOCK_OFS_KEY) {
-                    var numMtpBytes = _header[NUM_MTPS_KEY];
-                    startAddr = PrepareBlockStart(MTP_BLOCK_OFS_KEY) + MTP_HEADER_LENGTH + (numMtpBytes * V1_TP_INSTANCE_SIZE);
+                    var numMtps = _header[NUM_MTPS_KEY];
+                    startAddr = PrepareBlockStart(MTP_BLOCK_OFS_KEY) + MTP_HEADER_LENGTH + (numMtps * V1_MTP_INSTANCE_SIZE);
                 }
                 else if (blockKey == MEA_BLOCK_OFS_KEY) {
-                    var numGcpBytes = _header[NUM_GCPS_KEY];
-                    startAddr = PrepareBlockStart(GCP_BLOCK_OFS_KEY) + GCP_HEADER_LENGTH + (numGcpBytes * V1_TP_INSTANCE_SIZE);
+                    var numGcps = _header[NUM_GCPS_KEY];
+                    startAddr = PrepareBlockStart(GCP_BLOCK_OFS_KEY) + GCP_HEADER_LENGTH + (numGcps * V1_GCP_INSTANCE_SIZE);
                 }
                 else if (blockKey == SHOT_BLOCK_OFS_KEY) {
-                    var numMeaBytes = _header[NUM_MEAS_KEY];
-                    startAddr = PrepareBlockStart(MEA_BLOCK_OFS_KEY) + MEA_HEADER_LENGTH + (numMeaBytes * V3_MEA_INSTANCE_SIZE);
+                    var numMeas = _header[NUM_MEAS_KEY];
+                    startAddr = PrepareBlockStart(MEA_BLOCK_OFS_KEY) + MEA_HEADER_LENGTH + (numMeas * V3_MEA_INSTANCE_SIZE);
                 }
                 else if (blockKey == RESI_BLOCK_OFS_KEY) {
-                    var numMeaBytes = _header[NUM_MEAS_KEY];
-                    var numShotBytes = _header[NUM_SHOTS_KEY];
-                    startAddr = PrepareBlockStart(SHOT_BLOCK_OFS_KEY) + SHOT_HEADER_LENGTH + numShotBytes * (SHOT_3D_INSTANCE_SIZE + SHOT_3D_ECCENTRICITY_SIZE + SHOT_2D_INSTANCE_SIZE) + numMeaBytes * SHOT_2D_INSTANCE_SIZE;
+                    var numMeas = _header[NUM_MEAS_KEY];
+                    var numShots = _header[NUM_SHOTS_KEY];
+                    startAddr = PrepareBlockStart(SHOT_BLOCK_OFS_KEY) + SHOT_HEADER_LENGTH + numShots * (SHOT_3D_INSTANCE_SIZE + SHOT_3D_ECCENTRICITY_SIZE + SHOT_2D_INSTANCE_SIZE) + numMeas * SHOT_2D_INSTANCE_SIZE;
                 }
                 else if (blockKey == SKIP_BLOCK_OFS_KEY) {
                     var numGcpResiduals = _header[RESI_NUM_GCP_KEY];
