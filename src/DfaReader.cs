@@ -1119,16 +1119,16 @@ namespace Microsoft.UltraCam.Dfa.Managed
             m_Reader.BaseStream.Position = Header.BlockDictionary["@FILE_MTP_BLOCK_OFS"];
             blockStart                   = m_Reader.ReadUInt32();
             numOfGlobalBlocks            = m_Reader.ReadUInt32();
-            int gdlBlockDescriptionSize  = m_Reader.ReadInt32();
-            String description_gdl_Block = System.Text.Encoding.Default.GetString(m_Reader.ReadBytes(gdlBlockDescriptionSize));
+            int countDescriptionSize     = m_Reader.ReadInt32();
+            String countDescription      = System.Text.Encoding.Default.GetString(m_Reader.ReadBytes(countDescriptionSize));
             Header.NumberOfMtps          = m_Reader.ReadUInt32();
 
             // read file block desriptions- Gcps
             m_Reader.BaseStream.Position = Header.BlockDictionary["@FILE_GCP_BLOCK_OFS"];
             blockStart                   = m_Reader.ReadUInt32();
             numOfGlobalBlocks            = m_Reader.ReadUInt32();
-            gdlBlockDescriptionSize      = m_Reader.ReadInt32();
-            description_gdl_Block        = System.Text.Encoding.Default.GetString(m_Reader.ReadBytes(gdlBlockDescriptionSize));
+            countDescriptionSize         = m_Reader.ReadInt32();
+            countDescription             = System.Text.Encoding.Default.GetString(m_Reader.ReadBytes(countDescriptionSize));
             Header.NumberOfGcps          = m_Reader.ReadUInt32();
 
             if (Header.BlockDictionary.ContainsKey("@FILE_RESI_BLOCK_OFS"))
@@ -1240,8 +1240,8 @@ namespace Microsoft.UltraCam.Dfa.Managed
                 return false;
 
             m_Reader.BaseStream.Position = Header.BlockDictionary["@FILE_TP_BLOCK_OFS"];
-            uint blockStart1 = m_Reader.ReadUInt32();
-            m_Reader.BaseStream.Position = Header.BlockDictionary["@FILE_TP_BLOCK_OFS"] + blockStart1;
+            uint blockStart = m_Reader.ReadUInt32();
+            m_Reader.BaseStream.Position = Header.BlockDictionary["@FILE_TP_BLOCK_OFS"] + blockStart;
 
             return true;
         }
@@ -1251,8 +1251,8 @@ namespace Microsoft.UltraCam.Dfa.Managed
                 return false;
 
             m_Reader.BaseStream.Position = Header.BlockDictionary["@FILE_MTP_BLOCK_OFS"];
-            uint blockStart6 = m_Reader.ReadUInt32();
-            m_Reader.BaseStream.Position = Header.BlockDictionary["@FILE_MTP_BLOCK_OFS"] + blockStart6;
+            uint blockStart = m_Reader.ReadUInt32();
+            m_Reader.BaseStream.Position = Header.BlockDictionary["@FILE_MTP_BLOCK_OFS"] + blockStart;
 
             return true;
         }
@@ -1263,8 +1263,8 @@ namespace Microsoft.UltraCam.Dfa.Managed
                 return false;
 
             m_Reader.BaseStream.Position = Header.BlockDictionary["@FILE_GCP_BLOCK_OFS"];
-            uint blockStart3 = m_Reader.ReadUInt32();
-            m_Reader.BaseStream.Position = Header.BlockDictionary["@FILE_GCP_BLOCK_OFS"] + blockStart3;
+            uint blockStart = m_Reader.ReadUInt32();
+            m_Reader.BaseStream.Position = Header.BlockDictionary["@FILE_GCP_BLOCK_OFS"] + blockStart;
 
             return true;
         }
@@ -1277,8 +1277,8 @@ namespace Microsoft.UltraCam.Dfa.Managed
                 return false;
 
             m_Reader.BaseStream.Position = Header.BlockDictionary["@FILE_RESI_BLOCK_OFS"];
-            uint blockStart4 = m_Reader.ReadUInt32(); // start of residual block within the FILE_RESI block from the global file blocks
-            m_Reader.BaseStream.Position = Header.BlockDictionary["@FILE_RESI_BLOCK_OFS"] + blockStart4 + Header.ResidualDictionary["@RESI_MASTER_INSTANCE_SIZE"];
+            uint blockStart = m_Reader.ReadUInt32(); // start of residual block within the FILE_RESI block from the global file blocks
+            m_Reader.BaseStream.Position = Header.BlockDictionary["@FILE_RESI_BLOCK_OFS"] + blockStart + Header.ResidualDictionary["@RESI_MASTER_INSTANCE_SIZE"];
 
             return true;
         }
@@ -1291,10 +1291,10 @@ namespace Microsoft.UltraCam.Dfa.Managed
                 return false;
 
             m_Reader.BaseStream.Position = Header.BlockDictionary["@FILE_RESI_BLOCK_OFS"];
-            uint blockStart4 = m_Reader.ReadUInt32(); // start of residual block within the FILE_RESI block from the global file blocks
+            uint blockStart = m_Reader.ReadUInt32(); // start of residual block within the FILE_RESI block from the global file blocks
             uint numberOfGcpResiduals    = Header.ResidualDictionary["@RESI_NUM_GCP"];
             uint offsetGcpResidual       = Header.ResidualDictionary["@RESI_GCP_INSTANCE_SIZE"];
-            m_Reader.BaseStream.Position = Header.BlockDictionary["@FILE_RESI_BLOCK_OFS"] + blockStart4 + Header.ResidualDictionary["@RESI_MASTER_INSTANCE_SIZE"] + offsetGcpResidual*numberOfGcpResiduals;
+            m_Reader.BaseStream.Position = Header.BlockDictionary["@FILE_RESI_BLOCK_OFS"] + blockStart + Header.ResidualDictionary["@RESI_MASTER_INSTANCE_SIZE"] + offsetGcpResidual*numberOfGcpResiduals;
 
             return true;
         }
@@ -1304,8 +1304,8 @@ namespace Microsoft.UltraCam.Dfa.Managed
                 return false;
 
             m_Reader.BaseStream.Position = Header.BlockDictionary["@FILE_SHOT_BLOCK_OFS"];
-            uint blockStart2 = m_Reader.ReadUInt32();
-            m_Reader.BaseStream.Position = Header.BlockDictionary["@FILE_SHOT_BLOCK_OFS"] + blockStart2;
+            uint blockStart = m_Reader.ReadUInt32();
+            m_Reader.BaseStream.Position = Header.BlockDictionary["@FILE_SHOT_BLOCK_OFS"] + blockStart;
 
             return true;
         }
@@ -1345,8 +1345,8 @@ namespace Microsoft.UltraCam.Dfa.Managed
                 return false;
 
             m_Reader.BaseStream.Position = Header.BlockDictionary["@FILE_SKIP_BLOCK_OFS"];
-            uint blockStart4 = m_Reader.ReadUInt32();         // start of skip block within the FILE_SKIP block from the global file blocks
-            m_Reader.BaseStream.Position = Header.BlockDictionary["@FILE_SKIP_BLOCK_OFS"] + blockStart4;
+            uint blockStart = m_Reader.ReadUInt32();         // start of skip block within the FILE_SKIP block from the global file blocks
+            m_Reader.BaseStream.Position = Header.BlockDictionary["@FILE_SKIP_BLOCK_OFS"] + blockStart;
 
             return true;
         }
