@@ -417,44 +417,44 @@ namespace Microsoft.UltraCam.Dfa.Managed
 
 				for (int i = 0; i < numGpsImuEvents; i++)
 				{
-					var gpsImuclock = new UcGpsImuPose();
+					var gpsImuPose = new UcGpsImuPose();
 
-					gpsImuclock.Id = reader.ReadUInt32();
-					gpsImuclock.Time = reader.ReadDouble();
+					gpsImuPose.Id = reader.ReadUInt32();
+					gpsImuPose.Time = reader.ReadDouble();
 
-					gpsImuclock.Pose.Translation.Coords.X = reader.ReadDouble();
-					gpsImuclock.Pose.Translation.Coords.Y = reader.ReadDouble();
-					gpsImuclock.Pose.Translation.Coords.Z = reader.ReadDouble();
+					gpsImuPose.Pose.Translation.Coords.X = reader.ReadDouble();
+					gpsImuPose.Pose.Translation.Coords.Y = reader.ReadDouble();
+					gpsImuPose.Pose.Translation.Coords.Z = reader.ReadDouble();
 
-					gpsImuclock.Pose.Rotation.UmAngles = new UcPoint3D<double>
+					gpsImuPose.Pose.Rotation.UmAngles = new UcPoint3D<double>
 					{
 						X = reader.ReadDouble(),
 						Y = reader.ReadDouble(),
 						Z = reader.ReadDouble(),
 					};
-					gpsImuclock.Pose.Translation.Uncertainties.X = reader.ReadSingle();
-					gpsImuclock.Pose.Translation.Uncertainties.Y = reader.ReadSingle();
-					gpsImuclock.Pose.Translation.Uncertainties.Z = reader.ReadSingle();
+					gpsImuPose.Pose.Translation.Uncertainties.X = reader.ReadSingle();
+					gpsImuPose.Pose.Translation.Uncertainties.Y = reader.ReadSingle();
+					gpsImuPose.Pose.Translation.Uncertainties.Z = reader.ReadSingle();
 
-					gpsImuclock.Pose.Rotation.Uncertainties[0] = reader.ReadSingle();
-					gpsImuclock.Pose.Rotation.Uncertainties[1] = reader.ReadSingle();
-					gpsImuclock.Pose.Rotation.Uncertainties[2] = reader.ReadSingle();
+					gpsImuPose.Pose.Rotation.Uncertainties[0] = reader.ReadSingle();
+					gpsImuPose.Pose.Rotation.Uncertainties[1] = reader.ReadSingle();
+					gpsImuPose.Pose.Rotation.Uncertainties[2] = reader.ReadSingle();
 
-					gpsImuclock.Pose.Translation.Residuals.X = reader.ReadSingle();
-					gpsImuclock.Pose.Translation.Residuals.Y = reader.ReadSingle();
-					gpsImuclock.Pose.Translation.Residuals.Z = reader.ReadSingle();
+					gpsImuPose.Pose.Translation.Residuals.X = reader.ReadSingle();
+					gpsImuPose.Pose.Translation.Residuals.Y = reader.ReadSingle();
+					gpsImuPose.Pose.Translation.Residuals.Z = reader.ReadSingle();
 
-					gpsImuclock.Pose.Rotation.Residuals[0] = reader.ReadSingle();
-					gpsImuclock.Pose.Rotation.Residuals[1] = reader.ReadSingle();
-					gpsImuclock.Pose.Rotation.Residuals[2] = reader.ReadSingle();
+					gpsImuPose.Pose.Rotation.Residuals[0] = reader.ReadSingle();
+					gpsImuPose.Pose.Rotation.Residuals[1] = reader.ReadSingle();
+					gpsImuPose.Pose.Rotation.Residuals[2] = reader.ReadSingle();
 
                     var coordSystemId = reader.ReadUInt32();
                     if (coordSystemId < m_Content.CoordSystems.Count)
                     {
-                        gpsImuclock.CoordSystem = m_Content.CoordSystems[(int)coordSystemId];
+                        gpsImuPose.CoordSystem = m_Content.CoordSystems[(int)coordSystemId];
                     }
 
-					gpsImuEvents.Add(gpsImuclock);
+					gpsImuEvents.Add(gpsImuPose);
 				}
 
 				m_Content.GpsImuPoses = gpsImuEvents;
