@@ -4,11 +4,10 @@ using System.Linq;
 
 using VectorXYZ = Microsoft.UltraCam.AtTypes.Managed.UcPoint3D<double>;
 
-using TiePtm = Microsoft.UltraCam.AtTypes.Managed.UcTiePoint<double, double>;
-using MtpM = Microsoft.UltraCam.AtTypes.Managed.UcManualTiePoint<double, double>;
-using GcpM = Microsoft.UltraCam.AtTypes.Managed.UcGroundControlPoint<double, double>;
-using Measurem = Microsoft.UltraCam.AtTypes.Managed.UcMeasurement<double>;
-using DfaSkipManualMeasurement = Microsoft.UltraCam.Dfa.Managed.DfaSkipManualMeasurement;
+using TiePoint = Microsoft.UltraCam.AtTypes.Managed.UcTiePoint<double, double>;
+using ManualTiePoint = Microsoft.UltraCam.AtTypes.Managed.UcManualTiePoint<double, double>;
+using GroundControlPoint = Microsoft.UltraCam.AtTypes.Managed.UcGroundControlPoint<double, double>;
+using Measurement = Microsoft.UltraCam.AtTypes.Managed.UcMeasurement<double>;
 
 namespace Microsoft.UltraCam.Dfa.Managed
 {
@@ -31,18 +30,18 @@ namespace Microsoft.UltraCam.Dfa.Managed
 
             VectorXYZ offset = null;
 
-            var imageOccurances = new Dictionary<Tuple<uint, int>, List<DfaImage>>();
+            var imageOccurrences = new Dictionary<Tuple<uint, int>, List<DfaImage>>();
             var camDefs = new List<DfaCamera>();
             var imageIds = new List<uint>();
             var gpsImuResiduals = new List<DfaGpsImuResidual>();
-            var wgcpResiduals = new List<DfaGcpResidual>();
+            var gcpResiduals = new List<DfaGcpResidual>();
             var skipAutoMeasurementsWriter = new List<DfaSkipAutoMeasurement>();
             var skipManualMeasurementsWriter = new List<DfaSkipManualMeasurement>();
             var imageIdInfos = new List<Tuple<uint, int>>();
 
-            var tps = new Dictionary<uint, TiePtm>();
-            var mtps = new List<MtpM>();
-            var gcps = new List<GcpM>();
+            var tps = new Dictionary<uint, TiePoint>();
+            var mtps = new List<ManualTiePoint>();
+            var gcps = new List<GroundControlPoint>();
 
             for (var dfaIdx = 0; dfaIdx < dfasToMerge.Count; dfaIdx++)
             {
@@ -109,9 +108,9 @@ namespace Microsoft.UltraCam.Dfa.Managed
                 var imageIndexMap = new Dictionary<uint, uint>();
 
                 dfaReader.ReadAllImages(out var imagesInDfa);
-                for (uint imageId = 0; imageId < imagesInDfa.Count; imageId++)
+                for (uint imageIdx = 0; imageIdx < imagesInDfa.Count; imageIdx++)
                 {
-                    var image = imagesInDfa[(int)imageId];
+                    var image = imagesInDfa[(int)imageIdx];
 
                     if (includeTypes != null && !includeTypes[dfaIdx].Contains(image.Camera.Type))
                     {
@@ -125,20 +124,20 @@ namespace Microsoft.UltraCam.Dfa.Managed
                     image.Camera.CaptureEvent.SharedPose.Translation.Coords.Z += offsetDiff.Z;
 
                     var idPair = new Tuple<uint, int>(image.Id, camDefs[(int)image.CameraId].Type);
-                    if (!imageOccurances.ContainsKey(idPair))
+                    if (!imageOccurrences.ContainsKey(idPair))
                     {
-                        imageIndexMap.Add(imageId, (uint)imageIds.Count);
+                        imageIndexMap.Add(imageIdx, (uint)imageIds.Count);
                         imageIds.Add(image.Id);
 
-                        imageOccurances.Add(idPair, new List<DfaImage>());
+                        imageOccurrences.Add(idPair, new List<DfaImage>());
                         imageIdInfos.Add(idPair);
                     }
                     else
                     {
-                        imageIndexMap.Add(imageId, (uint)imageIdInfos.IndexOf(idPair));
+                        imageIndexMap.Add(imageIdx, (uint)imageIdInfos.IndexOf(idPair));
                     }
 
-                    imageOccurances[idPair].Add(image);
+                    imageOccurrences[idPair].Add(image);
                 }
 
                 dfaReader.ReadAllMtps(out var mtpsInDfa);
@@ -146,10 +145,10 @@ namespace Microsoft.UltraCam.Dfa.Managed
                 {
                     var convertedMtpMeasurements = ConvertMeasurements(mtp.Measurements, imageIndexMap);
 
-                    var pm = mtps.FirstOrDefault(tp => tp.Name == mtp.Name);
-                    if (pm == null)
+                    var existingMtp = mtps.FirstOrDefault(tp => tp.Name == mtp.Name);
+                    if (existingMtp == null)
                     {
-                        mtps.Add(new MtpM("", null, null)
+                        mtps.Add(new ManualTiePoint("", null, null)
                         {
                             Coordinates = new VectorXYZ(mtp.Coordinates.X + offsetDiff.X, mtp.Coordinates.Y + offsetDiff.Y, mtp.Coordinates.Z + offsetDiff.Z),
                             Measurements = convertedMtpMeasurements,
@@ -160,18 +159,18 @@ namespace Microsoft.UltraCam.Dfa.Managed
                     {
                         foreach (var conMea in convertedMtpMeasurements)
                         {
-                            var technicalExist = false;
-                            foreach (var pm1 in pm.Measurements)
+                            var viewExists = false;
+                            foreach (var existingMea in existingMtp.Measurements)
                             {
-                                if (pm1.View == conMea.View)
+                                if (existingMea.View == conMea.View)
                                 {
-                                    technicalExist = true;
+                                    viewExists = true;
                                     break;
                                 }
                             }
-                            if (technicalExist == false)
+                            if (viewExists == false)
                             {
-                                pm.Measurements.Add(conMea);
+                                existingMtp.Measurements.Add(conMea);
                             }
                         }
                     }
@@ -182,10 +181,10 @@ namespace Microsoft.UltraCam.Dfa.Managed
                 {
                     var convertedGcpMeasurements = ConvertMeasurements(gcp.Measurements, imageIndexMap);
 
-                    var wgcp = gcps.FirstOrDefault(gp => gp.Name == gcp.Name);
-                    if (wgcp == null)
+                    var existingGcp = gcps.FirstOrDefault(gp => gp.Name == gcp.Name);
+                    if (existingGcp == null)
                     {
-                        gcps.Add(new GcpM("", null, 0, null, null, null)
+                        gcps.Add(new GroundControlPoint("", null, 0, null, null, null)
                         {
                             Coordinates = new VectorXYZ(gcp.Coordinates.X + offsetDiff.X, gcp.Coordinates.Y + offsetDiff.Y, gcp.Coordinates.Z + offsetDiff.Z),
                             Measurements = convertedGcpMeasurements,
@@ -198,18 +197,18 @@ namespace Microsoft.UltraCam.Dfa.Managed
                     {
                         foreach (var conMea in convertedGcpMeasurements)
                         {
-                            var technicalExist = false;
-                            foreach (var wgcp1 in wgcp.Measurements)
+                            var viewExists = false;
+                            foreach (var existingMea in existingGcp.Measurements)
                             {
-                                if (wgcp1.View == conMea.View)
+                                if (existingMea.View == conMea.View)
                                 {
-                                    technicalExist = true;
+                                    viewExists = true;
                                     break;
                                 }
                             }
-                            if (technicalExist == false)
+                            if (viewExists == false)
                             {
-                                wgcp.Measurements.Add(conMea);
+                                existingGcp.Measurements.Add(conMea);
                             }
                         }
                     }
@@ -218,7 +217,7 @@ namespace Microsoft.UltraCam.Dfa.Managed
                 dfaReader.ReadAllGcpResiduals(out var gcpResidualsInDfa);
                 dfaReader.ReadAllGpsImuResiduals(out var gpsImuResidualsInDfa);
 
-                wgcpResiduals.AddRange(gcpResidualsInDfa);
+                gcpResiduals.AddRange(gcpResidualsInDfa);
                 gpsImuResiduals.AddRange(gpsImuResidualsInDfa);
 
                 if (!dfaReader.ReadSkippedMeasurements(out Dictionary<uint, DfaSkipData> skipDictionary))
@@ -228,11 +227,11 @@ namespace Microsoft.UltraCam.Dfa.Managed
                 foreach (var tp in tpList)
                 {
                     var convertedMeasurements = ConvertMeasurements(tp.Measurements, imageIndexMap);
-                    TiePtm etp = null;
+                    TiePoint existingTp = null;
 
-                    if (!tps.TryGetValue(tp.Id, out etp))
+                    if (!tps.TryGetValue(tp.Id, out existingTp))
                     {
-                        tps.Add(tp.Id, new TiePtm(0u, null, null)
+                        tps.Add(tp.Id, new TiePoint(0u, null, null)
                         {
                             Coordinates = new VectorXYZ(tp.Coordinates.X + offsetDiff.X, tp.Coordinates.Y + offsetDiff.Y, tp.Coordinates.Z + offsetDiff.Z),
                             Measurements = convertedMeasurements,
@@ -243,18 +242,18 @@ namespace Microsoft.UltraCam.Dfa.Managed
                     {
                         foreach (var conMea in convertedMeasurements)
                         {
-                            var technicalExist = false;
-                            foreach (var etp1 in etp.Measurements)
+                            var viewExists = false;
+                            foreach (var existingMea in existingTp.Measurements)
                             {
-                                if (etp1.View == conMea.View)
+                                if (existingMea.View == conMea.View)
                                 {
-                                    technicalExist = true;
+                                    viewExists = true;
                                     break;
                                 }
                             }
-                            if (technicalExist == false)
+                            if (viewExists == false)
                             {
-                                etp.Measurements.Add(conMea);
+                                existingTp.Measurements.Add(conMea);
                             }
                         }
                     }
@@ -293,21 +292,21 @@ namespace Microsoft.UltraCam.Dfa.Managed
             var firstImagePerImgId = new List<DfaImage>();
             foreach (var imageIdInfo in imageIdInfos)
             {
-                var incarnations = imageOccurances[imageIdInfo];
+                var incarnations = imageOccurrences[imageIdInfo];
                 DfaImage maxImage = null;
 
-                var maxImageNum = -1;
+                var maxMeasCount = -1;
                 foreach (var imageInc in incarnations)
                 {
                     var measCount = (int)imageInc.NumberOfMeasurements;
-                    if (measCount > maxImageNum)
+                    if (measCount > maxMeasCount)
                     {
-                        maxImageNum = measCount;
+                        maxMeasCount = measCount;
                         maxImage = imageInc;
                     }
                 }
 
-                if (maxImageNum <= 0)
+                if (maxMeasCount <= 0)
                 {
                     firstImagePerImgId.Add(incarnations.First());
                     continue;
@@ -319,7 +318,7 @@ namespace Microsoft.UltraCam.Dfa.Managed
             var dfaResiduals = new DfaWriterResiduals
             {
                 GpsImuResiduals = gpsImuResiduals,
-                GcpResiduals = wgcpResiduals,
+                GcpResiduals = gcpResiduals,
                 MaxGcpResidual = new VectorXYZ(maxGcpXResiduals, maxGcpYResiduals, maxGcpZResiduals),
                 MaxGpsImuResidual = new VectorXYZ(maxGpsImuXResiduals, maxGpsImuYResiduals, maxGpsImuZResiduals),
             };
@@ -346,9 +345,9 @@ namespace Microsoft.UltraCam.Dfa.Managed
             dfaWriter.Write(outputDfaPath);
         }
 
-        private static ICollection<Measurem> ConvertMeasurements(IEnumerable<Measurem> measurements, IDictionary<uint, uint> indexMap)
+        private static ICollection<Measurement> ConvertMeasurements(IEnumerable<Measurement> measurements, IDictionary<uint, uint> indexMap)
         {
-            var newMea = new List<Measurem>();
+            var newMea = new List<Measurement>();
             foreach (var m in measurements)
             {
                 if (indexMap.TryGetValue(m.View, out var newId))
