@@ -12,7 +12,7 @@ namespace Microsoft.UltraCam.Dfa.Managed
 
         const double Epsilon = 0.0000001;
 
-        public static int CamerasIndexInList(IList<Microsoft.UltraCam.Dfa.Managed.DfaCamera> list, DfaCamera newCam)
+        public static int CamerasIndexInList(IList<DfaCamera> list, DfaCamera newCam)
         {
             bool matchFound = false;
             int i;

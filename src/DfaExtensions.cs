@@ -12,7 +12,7 @@ namespace Microsoft.UltraCam.Dfa.Managed
             double x = shots.AsParallel().Average(ic => ic.Camera.CaptureEvent.SharedPose.Translation.Coords.X);
             double y = shots.AsParallel().Average(ic => ic.Camera.CaptureEvent.SharedPose.Translation.Coords.Y);
             double z = shots.AsParallel().Average(ic => ic.Camera.CaptureEvent.SharedPose.Translation.Coords.Z);
-            return new UcPoint3D<Double>(
+            return new UcPoint3D<double>(
                 (Math.Floor(x / 1000) * 1000),
                 (Math.Floor(y / 1000) * 1000),
                 (Math.Floor(z / 1000) * 1000));

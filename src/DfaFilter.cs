@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Media.Media3D;
+using Microsoft.UltraCam.AtTypes.Managed;
 
 namespace Microsoft.UltraCam.Dfa.Managed
 {
@@ -16,15 +17,15 @@ namespace Microsoft.UltraCam.Dfa.Managed
         {
             string description, producer;
             int epsg;
-            Microsoft.UltraCam.AtTypes.Managed.UcPoint3D<double> offset = new Microsoft.UltraCam.AtTypes.Managed.UcPoint3D<double>();
-            List<Microsoft.UltraCam.Dfa.Managed.DfaImage> shots;
-            List<Microsoft.UltraCam.Dfa.Managed.DfaCamera> camDefs;
-            List<Microsoft.UltraCam.AtTypes.Managed.UcTiePoint<double, double>> tps;
-            List<Microsoft.UltraCam.AtTypes.Managed.UcGroundControlPoint<double, double>> gcps;
-            List<Microsoft.UltraCam.AtTypes.Managed.UcManualTiePoint<double, double>> mtps;
-            List<Microsoft.UltraCam.Dfa.Managed.DfaGcpResidual> gcpResiduals;
-            List<Microsoft.UltraCam.Dfa.Managed.DfaGpsImuResidual> gpsImuResiduals;
-            Microsoft.UltraCam.AtTypes.Managed.UcPoint3D<double> maxGcpResidual, maxGpsImuResidual;
+            UcPoint3D<double> offset = new UcPoint3D<double>();
+            List<DfaImage> shots;
+            List<DfaCamera> camDefs;
+            List<UcTiePoint<double, double>> tps;
+            List<UcGroundControlPoint<double, double>> gcps;
+            List<UcManualTiePoint<double, double>> mtps;
+            List<DfaGcpResidual> gcpResiduals;
+            List<DfaGpsImuResidual> gpsImuResiduals;
+            UcPoint3D<double> maxGcpResidual, maxGpsImuResidual;
             Dictionary<uint, int> indexMap = new Dictionary<uint, int>();
 
             //---------------- read ----------------
@@ -37,8 +38,8 @@ namespace Microsoft.UltraCam.Dfa.Managed
             description = r.Header.Description + " (filtered)";
             producer = r.Header.Producer;
             epsg = r.Header.ProjectedCSTypeGeoKeyEPSG;
-            maxGcpResidual = new Microsoft.UltraCam.AtTypes.Managed.UcPoint3D<double>(r.Header.MaxGcpResiduals.X, r.Header.MaxGcpResiduals.Y, r.Header.MaxGcpResiduals.Z);
-            maxGpsImuResidual = new Microsoft.UltraCam.AtTypes.Managed.UcPoint3D<double>(r.Header.MaxGpsImuResiduals.X, r.Header.MaxGpsImuResiduals.Y, r.Header.MaxGpsImuResiduals.Z);
+            maxGcpResidual = new UcPoint3D<double>(r.Header.MaxGcpResiduals.X, r.Header.MaxGcpResiduals.Y, r.Header.MaxGcpResiduals.Z);
+            maxGpsImuResidual = new UcPoint3D<double>(r.Header.MaxGpsImuResiduals.X, r.Header.MaxGpsImuResiduals.Y, r.Header.MaxGpsImuResiduals.Z);
             
             r.ReadAllImages(out shots);
             r.ReadAllCameras(out camDefs);
@@ -52,9 +53,9 @@ namespace Microsoft.UltraCam.Dfa.Managed
             //---------------- write ----------------
 
             // build new data
-            List<Microsoft.UltraCam.AtTypes.Managed.UcTiePoint<double, double>> filteredTps = new List<Microsoft.UltraCam.AtTypes.Managed.UcTiePoint<double, double>>();
-            List<Microsoft.UltraCam.AtTypes.Managed.UcGroundControlPoint<double, double>> filteredGcps = new List<Microsoft.UltraCam.AtTypes.Managed.UcGroundControlPoint<double, double>>();
-            List<Microsoft.UltraCam.AtTypes.Managed.UcManualTiePoint<double, double>> filteredMtps = new List<Microsoft.UltraCam.AtTypes.Managed.UcManualTiePoint<double, double>>();
+            List<UcTiePoint<double, double>> filteredTps = new List<UcTiePoint<double, double>>();
+            List<UcGroundControlPoint<double, double>> filteredGcps = new List<UcGroundControlPoint<double, double>>();
+            List<UcManualTiePoint<double, double>> filteredMtps = new List<UcManualTiePoint<double, double>>();
 
             DfaWriterResiduals newResiduals = new DfaWriterResiduals();
             DfaWriterSkipData skipData = new DfaWriterSkipData();
@@ -64,12 +65,12 @@ namespace Microsoft.UltraCam.Dfa.Managed
             newResiduals.MaxGpsImuResidual = maxGpsImuResidual;
 
             // new shot list
-            List<Microsoft.UltraCam.Dfa.Managed.DfaImage> newShots = new List<DfaImage>();
+            List<DfaImage> newShots = new List<DfaImage>();
             uint rowCount = 0;
             int count = 0;
             if(shots!=null)
             {
-                foreach(Microsoft.UltraCam.Dfa.Managed.DfaImage shot in shots)
+                foreach(DfaImage shot in shots)
                 {
                     if (removeCandidates == null)
                     {
@@ -97,12 +98,12 @@ namespace Microsoft.UltraCam.Dfa.Managed
             // filter TPs
             if (tps != null)
             {
-                foreach (Microsoft.UltraCam.AtTypes.Managed.UcTiePoint<double, double> tp in tps)
+                foreach (UcTiePoint<double, double> tp in tps)
                 {
-                    Microsoft.UltraCam.AtTypes.Managed.UcTiePoint<double, double> newTp = new Microsoft.UltraCam.AtTypes.Managed.UcTiePoint<double, double>(0,null,null);
+                    UcTiePoint<double, double> newTp = new UcTiePoint<double, double>(0,null,null);
                     newTp.Id = tp.Id;
                     newTp.Coordinates = tp.Coordinates;
-                    foreach(Microsoft.UltraCam.AtTypes.Managed.UcMeasurement<double> mea in tp.Measurements)
+                    foreach(UcMeasurement<double> mea in tp.Measurements)
                     {
                         if (indexMap.ContainsKey(mea.View) && indexMap[mea.View] != -1)
                         {
@@ -120,14 +121,14 @@ namespace Microsoft.UltraCam.Dfa.Managed
             // filter GCPs
             if (gcps != null)
             {
-                foreach (Microsoft.UltraCam.AtTypes.Managed.UcGroundControlPoint<double, double> gcp in gcps)
+                foreach (UcGroundControlPoint<double, double> gcp in gcps)
                 {
-                    Microsoft.UltraCam.AtTypes.Managed.UcGroundControlPoint<double, double> newGcp = new Microsoft.UltraCam.AtTypes.Managed.UcGroundControlPoint<double, double>("", null, 0, null, null, null);
+                    UcGroundControlPoint<double, double> newGcp = new UcGroundControlPoint<double, double>("", null, 0, null, null, null);
                     newGcp.Name = gcp.Name;
                     newGcp.Coordinates = gcp.Coordinates;
                     newGcp.Uncertainties = gcp.Uncertainties;
                     newGcp.Usage = gcp.Usage;
-                    foreach (Microsoft.UltraCam.AtTypes.Managed.UcMeasurement<double> mea in gcp.Measurements)
+                    foreach (UcMeasurement<double> mea in gcp.Measurements)
                     {
                         if (indexMap.ContainsKey(mea.View) && indexMap[mea.View] != -1)
                         {
@@ -142,12 +143,12 @@ namespace Microsoft.UltraCam.Dfa.Managed
             //filter MTPs
             if (mtps != null)
             {
-                foreach (Microsoft.UltraCam.AtTypes.Managed.UcManualTiePoint<double, double> mtp in mtps)
+                foreach (UcManualTiePoint<double, double> mtp in mtps)
                 {
-                    Microsoft.UltraCam.AtTypes.Managed.UcManualTiePoint<double, double> newMtp = new Microsoft.UltraCam.AtTypes.Managed.UcManualTiePoint<double, double>("", null, null);
+                    UcManualTiePoint<double, double> newMtp = new UcManualTiePoint<double, double>("", null, null);
                     newMtp.Name = mtp.Name;
                     newMtp.Coordinates = mtp.Coordinates;
-                    foreach (Microsoft.UltraCam.AtTypes.Managed.UcMeasurement<double> mea in mtp.Measurements)
+                    foreach (UcMeasurement<double> mea in mtp.Measurements)
                     {
                         if (indexMap.ContainsKey(mea.View) && indexMap[mea.View] != -1)
                         {
@@ -176,20 +177,20 @@ namespace Microsoft.UltraCam.Dfa.Managed
 
 
             // write new data
-            DfaWriterData havenData = new DfaWriterData();
-            havenData.CamDefs = camDefs;
-            havenData.Description = description;
-            havenData.Gcps = filteredGcps;
-            havenData.Mtps = filteredMtps;
-            havenData.Offset = offset;
-            havenData.Producer = producer;
-            havenData.ProjectedCsType = epsg;
-            havenData.Residuals = newResiduals;
-            havenData.Shots = newShots;
-            havenData.SkipData = skipData;
-            havenData.Tps = filteredTps;
+            DfaWriterData dfaData = new DfaWriterData();
+            dfaData.CamDefs = camDefs;
+            dfaData.Description = description;
+            dfaData.Gcps = filteredGcps;
+            dfaData.Mtps = filteredMtps;
+            dfaData.Offset = offset;
+            dfaData.Producer = producer;
+            dfaData.ProjectedCsType = epsg;
+            dfaData.Residuals = newResiduals;
+            dfaData.Shots = newShots;
+            dfaData.SkipData = skipData;
+            dfaData.Tps = filteredTps;
 
-            DfaWriter w = new DfaWriter(havenData);
+            DfaWriter w = new DfaWriter(dfaData);
             w.Write(dfaOutputFileName);
 
             return true;

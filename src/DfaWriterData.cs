@@ -9,7 +9,7 @@ namespace Microsoft.UltraCam.Dfa.Managed
         public string Producer = string.Empty;
 
         public int ProjectedCsType = 32633;
-        public UcPoint3D<System.Double> Offset;
+        public UcPoint3D<double> Offset;
 
         public IList<DfaCamera> CamDefs;
         public IList<DfaImage> Shots;
