@@ -1066,7 +1066,7 @@ namespace Microsoft.UltraCam.Dfa.Managed
                 measInstanceSize = 32;
             m_Reader.BaseStream.Position            += measInstanceSize-4u; // skip rest of first measurement block
             UInt32 fileVersionUltraCamXpWinMsReadBackTest = m_Reader.ReadUInt32(); // be careful here!
-            m_IsWrongInterpretedBingoReadBack       = (fileVersionUltraCamXpWinMsReadBackTest == 0) ? true : false;
+            m_IsWrongInterpretedBingoReadBack       = fileVersionUltraCamXpWinMsReadBackTest == 0;
 
             Header.NumberOfMeasurements             = Header.MeasurementDictionary["@MEAs_NUM_MEAS"];
 
