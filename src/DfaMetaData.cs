@@ -51,6 +51,8 @@ namespace Microsoft.UltraCam.Dfa.Managed
             Producer = "";
             Description = "";
             NumberOfTiepoints = 0;
+            NumberOfMtps = 0;
+            NumberOfGcps = 0;
             NumberOfMeasurements = 0;
             NumberOfCameras = 0;
             NumberOfImages = 0;

@@ -101,7 +101,15 @@ namespace Microsoft.UltraCam.Dfa.Managed
             Close();
             m_FileStream = new FileStream(fileName, FileMode.Open, System.IO.FileAccess.Read, FileShare.ReadWrite);
             m_Reader     = new BinaryReader(m_FileStream, System.Text.Encoding.Default);
-            return ReadMetaData();
+            try
+            {
+                return ReadMetaData();
+            }
+            catch
+            {
+                Close();
+                throw;
+            }
         }
 
         /// <summary>

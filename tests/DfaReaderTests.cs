@@ -105,12 +105,18 @@ namespace Microsoft.UltraCam.Dfa.Managed.Tests
         }
 
         [Fact]
-        public void OpenRefusesImageNumberZero()
+        public void OpenRefusesImageNumberZeroAndCloseClearsTheHeader()
         {
+            var reader = TestBlock.Open(TestBlock.Write(TestBlock.Create()));
+            reader.Close();
+            Assert.Equal((0u, 0u), (reader.Header.NumberOfMtps, reader.Header.NumberOfGcps));
+
             var data = TestBlock.Create();
             data.Shots[1].Id = 0;
             string path = TestBlock.Write(data);
-            Assert.Throws<InvalidDataException>(() => new DfaReader().Open(path));
+            Assert.Throws<InvalidDataException>(() => reader.Open(path));
+            Assert.False(reader.IsOpen());
+            File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
         }
     }
 }
