@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using Microsoft.UltraCam.AtTypes.Managed;
 
 namespace Microsoft.UltraCam.Dfa.Managed {
@@ -22,7 +23,7 @@ namespace Microsoft.UltraCam.Dfa.Managed {
         //	};
         void WriteGcp(ref int rCurrAddrMeasurements, UcGroundControlPoint<double, double> gcp, int startAddrGcp) {
             var textGcpId = gcp.Name.Count() > 16 ? gcp.Name.Substring(0, 16) : gcp.Name;
-            _writer.Write((uint)textGcpId.Length);
+            _writer.Write((uint)Encoding.Default.GetByteCount(textGcpId));
             _writer.Write(textGcpId.ToCharArray());
 
             _writer.Seek(startAddrGcp + (int)V1_TP_ID_BYTES, SeekOrigin.Begin);

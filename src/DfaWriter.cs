@@ -184,12 +184,12 @@ namespace Microsoft.UltraCam.Dfa.Managed {
             _writer.Write(offset.X);
             _writer.Write(offset.Y);
             _writer.Write(offset.Z);
-            _writer.Write((uint)producer.Length);
+            _writer.Write((uint)Encoding.Default.GetByteCount(producer));
             _writer.Write(producer.ToCharArray());
-            _writer.Write((uint)description.Length);
+            _writer.Write((uint)Encoding.Default.GetByteCount(description));
             _writer.Write(description.ToCharArray());
 
-            _header[NUM_META_BYTES_KEY] = (uint)(META_DATA_MIN_LENGTH + producer.Count() + sizeof(uint) + description.Count() + sizeof(uint));
+            _header[NUM_META_BYTES_KEY] = (uint)(META_DATA_MIN_LENGTH + Encoding.Default.GetByteCount(producer) + sizeof(uint) + Encoding.Default.GetByteCount(description) + sizeof(uint));
             _header[META_CS_TYPE_KEY] = (uint)projectedCsType;
         }
 
@@ -226,7 +226,7 @@ namespace Microsoft.UltraCam.Dfa.Managed {
                 _writer.Write(cam.PrincipalPointY);
                 _writer.Write(cam.Type);
 
-                var nTypeName = cam.TypeName == null ? 0 : (uint)cam.TypeName.Length;
+                var nTypeName = cam.TypeName == null ? 0 : (uint)Encoding.Default.GetByteCount(cam.TypeName);
                 _writer.Write(nTypeName);
                 if (nTypeName > 0) {
                     _writer.Write(cam.TypeName.ToCharArray());
@@ -352,7 +352,7 @@ namespace Microsoft.UltraCam.Dfa.Managed {
         }
         void WriteManualTiePoint(ref int rCurrAddrMeasurements, UcManualTiePoint<double, double> mtp, int startAddrMtp) {
             var textMtpId = mtp.Name.Count() > 16 ? mtp.Name.Substring(0, 16) : mtp.Name;
-            _writer.Write((uint)textMtpId.Length);
+            _writer.Write((uint)Encoding.Default.GetByteCount(textMtpId));
             _writer.Write(textMtpId.ToCharArray());
 
             _writer.Seek(startAddrMtp + (int)V1_TP_ID_BYTES, SeekOrigin.Begin);
@@ -496,7 +496,7 @@ namespace Microsoft.UltraCam.Dfa.Managed {
         void WriteGcpResidual(DfaGcpResidual gcpResidual, int startAddr) {
             _writer.Seek(startAddr, SeekOrigin.Begin);
             var txt = gcpResidual.Id.Count() > 16 ? gcpResidual.Id.Substring(0, 16) : gcpResidual.Id;
-            _writer.Write((uint)txt.Length);
+            _writer.Write((uint)Encoding.Default.GetByteCount(txt));
             _writer.Write(txt.ToCharArray());
 
             _writer.Seek(startAddr + (int)V1_TP_ID_BYTES, SeekOrigin.Begin);
@@ -554,7 +554,7 @@ namespace Microsoft.UltraCam.Dfa.Managed {
             foreach (var meas in skipData.SkipManualMeasurements) {
                 _writer.Seek(addr, SeekOrigin.Begin);
                 var txt = meas.Id.Count() > 15 ? meas.Id.Substring(0, 15) : meas.Id;
-                _writer.Write((uint)txt.Length);
+                _writer.Write((uint)Encoding.Default.GetByteCount(txt));
                 _writer.Write(txt.ToCharArray());
 
                 _writer.Seek(addr + (int)V1_TP_ID_BYTES, SeekOrigin.Begin);

@@ -75,6 +75,19 @@ namespace Microsoft.UltraCam.Dfa.Managed.Tests
             Assert.Equal((7, 2u, 2.5), (autoSkip.Id, autoSkip.ImageId, autoSkip.Error));
             var manualSkip = Assert.Single(data.SkipData.SkipManualMeasurements);
             Assert.Equal(("M1", 0u, 1.5), (manualSkip.Id, manualSkip.ImageId, manualSkip.Error));
+
+            // text beyond ASCII is counted in bytes
+            var text = TestBlock.Create();
+            (text.Producer, text.Description, text.CamDefs[1].TypeName) = ("UltraMap Österreich", "Block Süd", "RGB ü");
+            (text.Mtps[0].Name, text.Gcps[0].Name) = ("Süd1", "Höhe");
+            (text.Residuals.GcpResiduals[0].Id, text.SkipData.SkipManualMeasurements[0].Id) = ("Höhe", "Süd1");
+            reader = TestBlock.Open(TestBlock.Write(text));
+            Assert.True(reader.ReadAll(out data, out _));
+            Assert.Equal(("UltraMap Österreich", "Block Süd"), (data.Producer, data.Description));
+            Assert.Equal(new[] { "PAN", "RGB ü" }, data.CamDefs.Select(c => c.TypeName));
+            Assert.Equal(new uint[] { 7, 8 }, data.Tps.Select(t => t.Id));
+            Assert.Equal(("Süd1", "Höhe"), (data.Mtps[0].Name, data.Gcps[0].Name));
+            Assert.Equal(("Höhe", "Süd1"), (data.Residuals.GcpResiduals[0].Id, data.SkipData.SkipManualMeasurements[0].Id));
         }
 
         [Fact]
