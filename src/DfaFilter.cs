@@ -30,25 +30,31 @@ namespace Microsoft.UltraCam.Dfa.Managed
 
             //---------------- read ----------------
             DfaReader r = new DfaReader();
-            r.Open(dfaInputFileName);
+            try
+            {
+                r.Open(dfaInputFileName);
 
-            offset.X = r.Header.GlobalOffset.X;
-            offset.Y = r.Header.GlobalOffset.Y;
-            offset.Z = r.Header.GlobalOffset.Z;
-            description = r.Header.Description + " (filtered)";
-            producer = r.Header.Producer;
-            epsg = r.Header.ProjectedCSTypeGeoKeyEPSG;
-            maxGcpResidual = new UcPoint3D<double>(r.Header.MaxGcpResiduals.X, r.Header.MaxGcpResiduals.Y, r.Header.MaxGcpResiduals.Z);
-            maxGpsImuResidual = new UcPoint3D<double>(r.Header.MaxGpsImuResiduals.X, r.Header.MaxGpsImuResiduals.Y, r.Header.MaxGpsImuResiduals.Z);
+                offset.X = r.Header.GlobalOffset.X;
+                offset.Y = r.Header.GlobalOffset.Y;
+                offset.Z = r.Header.GlobalOffset.Z;
+                description = r.Header.Description + " (filtered)";
+                producer = r.Header.Producer;
+                epsg = r.Header.ProjectedCSTypeGeoKeyEPSG;
+                maxGcpResidual = new UcPoint3D<double>(r.Header.MaxGcpResiduals.X, r.Header.MaxGcpResiduals.Y, r.Header.MaxGcpResiduals.Z);
+                maxGpsImuResidual = new UcPoint3D<double>(r.Header.MaxGpsImuResiduals.X, r.Header.MaxGpsImuResiduals.Y, r.Header.MaxGpsImuResiduals.Z);
             
-            r.ReadAllImages(out shots);
-            r.ReadAllCameras(out camDefs);
-            r.ReadAllTiePoints(out tps);
-            r.ReadAllGcps(out gcps);
-            r.ReadAllMtps(out mtps);
-            r.ReadAllGcpResiduals(out gcpResiduals);
-            r.ReadAllGpsImuResiduals(out gpsImuResiduals);
-            r.Close();
+                r.ReadAllImages(out shots);
+                r.ReadAllCameras(out camDefs);
+                r.ReadAllTiePoints(out tps);
+                r.ReadAllGcps(out gcps);
+                r.ReadAllMtps(out mtps);
+                r.ReadAllGcpResiduals(out gcpResiduals);
+                r.ReadAllGpsImuResiduals(out gpsImuResiduals);
+            }
+            finally
+            {
+                r.Close();
+            }
 
             //---------------- write ----------------
 

@@ -27,6 +27,14 @@ namespace Microsoft.UltraCam.Dfa.Managed.Tests
             Assert.Equal(new uint[] { 0, 1 }, data.Gcps[0].Measurements.Select(m => m.View));
             Assert.Empty(data.Residuals.GpsImuResiduals);
             Assert.Equal("test block (filtered)", data.Description);
+
+            // a file whose tie points run past its end is released
+            byte[] bytes = File.ReadAllBytes(input);
+            byte[] key = Encoding.ASCII.GetBytes("@TPs_NUM_TPS");
+            BitConverter.GetBytes(1000u).CopyTo(bytes, bytes.AsSpan().IndexOf(key) + key.Length);
+            File.WriteAllBytes(input, bytes);
+            Assert.Throws<EndOfStreamException>(() => DfaFilter.RemoveImages(input, output, null));
+            File.Open(input, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
         }
 
         [Fact]
